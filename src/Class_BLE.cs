@@ -320,6 +320,7 @@ namespace BLE_COMM
                                                 Characteristic_Read = characteristic;
                                                 var w = characteristic;
                                                 w.ValueChanged += Characteristic_ValueChanged;   //有資料時會call method;
+                                                this.OnRev += Lb_OnRev;
                                             }
                                         }
                                     }
@@ -372,6 +373,7 @@ namespace BLE_COMM
             CryptographicBuffer.CopyToByteArray(args.CharacteristicValue, out RxBytes);
             RxLen = RxBytes.Length;
             string s = BitConverter.ToString(RxBytes);
+            this.OnRev?.Invoke(this, new BleEventArgs(RxBytes));
 
            
         }
