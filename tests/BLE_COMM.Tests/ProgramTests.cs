@@ -7,7 +7,7 @@ namespace BLE_COMM.Tests
     public class ProgramTests
     {
         [Fact]
-        public async Task Start_lists_the_DELTA_devices_connects_to_the_first_sends_and_disconnects()
+        public async Task Start_lists_the_DELTA_devices_connects_to_the_given_mac_sends_and_disconnects()
         {
             string path = Path.GetTempFileName();
             File.WriteAllLines(path, new[]
