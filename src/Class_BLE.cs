@@ -171,7 +171,7 @@ namespace BLE_COMM
 
                 var v = Device;
                 Device = null;
-                if (v != null)
+                if (v != null && v != device)
                 {
                     v.Dispose();
                 }
@@ -286,6 +286,7 @@ namespace BLE_COMM
                         // 0000fff0-0000-1000-8000-00805f9b34fb gives "FFF0".
                         if (service.Uuid.ToString("N").Substring(4, 4).ToUpper() == "FFF0")             //確認是不是設備期待的Server
                         {
+                            Service = service;
                             GCA = await service.GetCharacteristicsAsync();                //取出service中所有的"特徵",特徵就是好比觀察裝置能幹嘛,有哪些功能(Read,Write...使用哪個UUID來實現)
                             if (GCA.Status == GattCommunicationStatus.Success)
                             {
@@ -355,7 +356,15 @@ namespace BLE_COMM
             writer.WriteBytes(lwdata);                      //寫入資料到class
             if (Characteristic_Write != null)               //有紀錄的特徵才能寫入
             {
-                var STATUS = await Characteristic_Write.WriteValueAsync(writer.DetachBuffer()); //把class內容傳送出去抓回來所有傳送的結果
+                GattCommunicationStatus STATUS;
+                try
+                {
+                    STATUS = await Characteristic_Write.WriteValueAsync(writer.DetachBuffer()); //把class內容傳送出去抓回來所有傳送的結果
+                }
+                catch
+                {
+                    STATUS = GattCommunicationStatus.Unreachable;   // the device has gone out of range
+                }
                 if (STATUS == GattCommunicationStatus.Success)
                 {
                 }
@@ -396,15 +405,17 @@ namespace BLE_COMM
 
         private void DeviceWatcher_Updated(DeviceWatcher sender, DeviceInformationUpdate args)
         {
-            // Single throws if the property is absent; SignalStrength is in requestedProperties so
-            // the watcher reports it.
-            var strengthkv = args.Properties.Single(d => d.Key == "System.Devices.Aep.SignalStrength");
+            // An update carries only the properties that changed; one without SignalStrength is
+            // skipped.
+            var strengthkv = args.Properties.SingleOrDefault(d => d.Key == "System.Devices.Aep.SignalStrength");
             var rssi = strengthkv.Value;
+            if (rssi == null)
+                return;
             string ID = "";
             string[] myID = args.Id.Split('-');
             if (myID.Length == 2)
                 ID = myID[1];
-            for (int i = 0; i < ScanResults.Count; i++)
+            for (int i = 0; i < ScanResults.Count && i < ScanArray.GetLength(0); i++)
             {
                 if (ID == ScanResults[i].ID)
                 {
@@ -470,10 +481,10 @@ namespace BLE_COMM
                 if (args.Name.ToUpper().StartsWith("DELTA-"))
                 {
                     ScanResults.Add(new ScanResult(args.Name, args.Id, rssi.ToString(), connected));
-                    if (ScanResults.Count > 0)
+                    if (ScanResults.Count > 0 && ScanResults.Count <= ScanArray.GetLength(0))
                     {
-                        // ScanArray has 50 rows, so a 51st listed device would fall outside the
-                        // array. The columns are 0 name, 1 ID, 2 RSSI and 3 connected as text.
+                        // ScanArray has 50 rows, so a 51st listed device is kept in ScanResults
+                        // only. The columns are 0 name, 1 ID, 2 RSSI and 3 connected as text.
                         ScanArray[ScanResults.Count - 1, 0] = ScanResults[ScanResults.Count-1].Name;
                         ScanArray[ScanResults.Count - 1, 1] = ScanResults[ScanResults.Count - 1].ID;
                         ScanArray[ScanResults.Count - 1, 2] = ScanResults[ScanResults.Count - 1].RSSI;

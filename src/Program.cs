@@ -21,7 +21,7 @@ namespace BLE_COMM
             };
             ble.Scan();
             int count = await scanned.Task;
-            for (int i = 0; i < count; i++)
+            for (int i = 0; i < count && i < ble.ScanArray.GetLength(0); i++)
                 System.Console.WriteLine(ble.ScanArray[i, 0] + "\t" + ble.ScanArray[i, 1] + "\t" + ble.ScanArray[i, 2] + "\t" + ble.ScanArray[i, 3]);
 
             string mac = args.Length > 0 ? args[0] : ble.ScanArray[0, 1];

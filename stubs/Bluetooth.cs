@@ -52,14 +52,15 @@ namespace Windows.Devices.Bluetooth
 
     /// <summary>
     /// One device in the air. Services reads like "FFF0:FFF1=Write,FFF4=Notify;180F:2A19=Notify",
-    /// properties joined by '+'. Written keeps every value that a client wrote to it.
+    /// properties joined by '+'. Readings are in dBm, "_" for a report without signal strength.
+    /// Written keeps every value that a client wrote to it.
     /// </summary>
     public class Peripheral
     {
         public string Mac;
         public string Name;
         public bool Connected;
-        public List<int> Readings;
+        public List<int?> Readings;
         public string Services;
         public List<byte[]> Written = new List<byte[]>();
 
@@ -69,7 +70,7 @@ namespace Windows.Devices.Bluetooth
             Mac = fields[0].Trim().ToLower();
             Name = fields[1].Trim();
             Connected = bool.Parse(fields[2].Trim());
-            Readings = fields[3].Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(int.Parse).ToList();
+            Readings = fields[3].Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(r => r == "_" ? (int?)null : int.Parse(r)).ToList();
             Services = fields[4].Trim();
         }
 

@@ -51,7 +51,8 @@ namespace Windows.Devices.Enumeration
 
         /// <summary>
         /// Adds each peripheral with its first RSSI reading (null where it has none), then
-        /// updates it with each further reading. A stopped watcher can be started again.
+        /// updates it with each further reading; a reading of "_" is an update that only says
+        /// whether it is connected. A stopped watcher can be started again.
         /// </summary>
         public void Start()
         {
@@ -66,8 +67,13 @@ namespace Windows.Devices.Enumeration
             }
             foreach (Peripheral peripheral in peripherals)
             {
-                foreach (int rssi in peripheral.Readings.Skip(1))
-                    Updated?.Invoke(this, new DeviceInformationUpdate(peripheral.Id, new Dictionary<string, object> { { "System.Devices.Aep.SignalStrength", rssi } }));
+                foreach (int? rssi in peripheral.Readings.Skip(1))
+                {
+                    var properties = rssi == null
+                        ? new Dictionary<string, object> { { "System.Devices.Aep.IsConnected", peripheral.Connected } }
+                        : new Dictionary<string, object> { { "System.Devices.Aep.SignalStrength", rssi } };
+                    Updated?.Invoke(this, new DeviceInformationUpdate(peripheral.Id, properties));
+                }
             }
         }
 

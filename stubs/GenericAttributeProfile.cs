@@ -13,6 +13,7 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
     public enum GattCommunicationStatus
     {
         Success,
+        Unreachable,
         ProtocolError
     }
 
@@ -125,10 +126,13 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
 
         /// <summary>
         /// The device keeps the value and notifies it back to the subscribers of the Notify
-        /// characteristics of the same service, while their client is connected.
+        /// characteristics of the same service, while their client is connected. A write to a
+        /// device that has left the air fails.
         /// </summary>
         public Task<GattCommunicationStatus> WriteValueAsync(IBuffer value)
         {
+            if (!Air.Current.Peripherals.Contains(service.Device.Peripheral))
+                return Task.FromException<GattCommunicationStatus>(new InvalidOperationException("The device is out of range"));
             if (!CharacteristicProperties.HasFlag(GattCharacteristicProperties.Write))
                 return Task.FromResult(GattCommunicationStatus.ProtocolError);
             service.Device.Peripheral.Written.Add(((ByteBuffer)value).Bytes);

@@ -42,7 +42,7 @@ namespace BLE_COMM.Tests
         public async Task Scan_lists_strong_DELTA_devices_once_and_refreshes_their_columns()
         {
             var ble = Air("adapter 00:1a:7d:da:71:13",
-                Mac + "|DELTA-1001|false|-80 -55|FFF0:FFF1=Write,FFF4=Notify",
+                Mac + "|DELTA-1001|false|-80 _ -55|FFF0:FFF1=Write,FFF4=Notify",
                 "d4:36:39:6f:aa:02|delta-1002|true|-60|FFF0:FFF1=Write,FFF4=Notify",
                 "d4:36:39:6f:aa:03|DELTA-1003|false|-81|FFF0:FFF1=Write,FFF4=Notify",
                 "d4:36:39:6f:aa:04|HR-7|false|-40|180D:2A37=Notify",
@@ -84,11 +84,14 @@ namespace BLE_COMM.Tests
         }
 
         [Fact]
-        public void CMD_TX_writes_the_first_len_bytes_to_FFF1()
+        public void CMD_TX_writes_the_first_len_bytes_to_FFF1_and_survives_a_device_out_of_range()
         {
             var ble = Connected();
             ble.CMD_TX(new byte[] { 0x01, 0xA2, 0x7F, 0x55 }, 3);
             Assert.Equal(new[] { new byte[] { 0x01, 0xA2, 0x7F } }, Device().Written);
+
+            Windows.Devices.Bluetooth.Air.Current.Peripherals.Clear();
+            ble.CMD_TX(new byte[] { 0x02 }, 1);
         }
 
         [Fact]
