@@ -190,11 +190,8 @@ namespace BLE_COMM
                         }
                     }
                     device.Dispose();
-                    device = null;
                   
                     System.Console.WriteLine("Disconnect 1");
-
-                    result = null;
                 }
                 catch (Exception ex)
                 {
@@ -319,8 +316,7 @@ namespace BLE_COMM
                                             if (status == GattCommunicationStatus.Success)
                                             {
                                                 Characteristic_Read = characteristic;
-                                                var w = characteristic;
-                                                w.ValueChanged += Characteristic_ValueChanged;   //有資料時會call method;
+                                                characteristic.ValueChanged += Characteristic_ValueChanged;   //有資料時會call method;
                                                 this.OnRev += Lb_OnRev;
                                             }
                                         }
@@ -381,7 +377,6 @@ namespace BLE_COMM
             // a Windows Runtime thread, not the UI thread.
             CryptographicBuffer.CopyToByteArray(args.CharacteristicValue, out RxBytes);
             RxLen = RxBytes.Length;
-            string s = BitConverter.ToString(RxBytes);
             this.OnRev?.Invoke(this, new BleEventArgs(RxBytes));
 
            
@@ -448,13 +443,10 @@ namespace BLE_COMM
                 return;
             }
 
-            var v = String.Format("[{0}] {1} {2}", nInt, args.Name.PadLeft(30, ' '), args.Id);
             
 
             if (!Find(args.Id))
             {
-                var my_properties = args.Properties;
-
                 // A device already listed under the same MAC part only gets its connected column
                 // refreshed; no new row is added.
                 if (ScanResults.Count > 0)
