@@ -229,11 +229,11 @@ namespace BLE_COMM
                     System.Threading.Thread.Sleep(1000);
                     deviceWatcher.Start();
                     ScanFlag = true;
-                    Int64 Curr_Time = Environment.TickCount + (timeOut * 1000);
+                    Int64 endTime = Environment.TickCount + (timeOut * 1000);
                     while (ScanFlag)
                     {
                         System.Threading.Thread.Sleep(50);
-                        if (Environment.TickCount > Curr_Time)
+                        if (Environment.TickCount > endTime)
                             break;
                     }
                     deviceWatcher.Stop();
@@ -264,8 +264,8 @@ namespace BLE_COMM
                 // The id has the form "BluetoothLE#BluetoothLE<adapter>-<device>". mac must use
                 // the same lowercase, colon-separated form as the part after '-' in a watcher id,
                 // which is what ScanResult.Mac holds.
-                string temp = "BluetoothLE#BluetoothLE" + sAddr + "-" + this.Mac;
-                this.Device = await BluetoothLEDevice.FromIdAsync(temp);                //用掃到的MAC產生藍牙實體
+                string deviceId = "BluetoothLE#BluetoothLE" + sAddr + "-" + this.Mac;
+                this.Device = await BluetoothLEDevice.FromIdAsync(deviceId);                //用掃到的MAC產生藍牙實體
 
                 
                 if (Device == null)
@@ -435,10 +435,10 @@ namespace BLE_COMM
                 return;
             }
 
-            int nInt = int.Parse(rssi.ToString());
+            int signalStrength = int.Parse(rssi.ToString());
             // Devices weaker than -80 dBm are ignored. For example, -85 is skipped and -80 is
             // kept.
-            if (nInt < (-80))
+            if (signalStrength < (-80))
             {
                 return;
             }
